@@ -149,9 +149,8 @@ namespace AmoExtensions
         #region IAmoPartition Members
 
         /// <summary>
-        /// Only an exception counts as absent; any value FindPartition returns gives true. A
-        /// missing measure group also gives false, because the null dereference throws inside the
-        /// try.
+        /// A null from FindPartition or an exception counts as absent. A missing measure group also
+        /// gives false, because the null dereference throws inside the try.
         /// </summary>
         public bool Exists()
         {
@@ -159,8 +158,7 @@ namespace AmoExtensions
 
             try
             {
-                measureGroup.FindPartition(this.PartitionName);
-                return true;
+                return measureGroup.FindPartition(this.PartitionName) != null;
             }
             catch
             {

@@ -68,7 +68,7 @@ namespace AmoExtensions
             // Rows whose ModelType differs from the server's ServerMode are dropped; ToList runs
             // the query once so callers get a fixed list.
             IEnumerable<IPartition> list = QueryDynamic(sqlListPartitions)
-                .Select(x => Partition.FromDynamic(x, server))
+                .Select(x => Partition.FromDynamic(server, x))
                 .Cast<Partition>()
                 .Where(x => x.ModelType == server.ServerMode)
                 .ToList();
