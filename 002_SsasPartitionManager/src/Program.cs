@@ -104,10 +104,8 @@ namespace SsasPartitionManager
 
                 if (command.AsDatabaseFilePath != null)
                 {
-                    var deployed = command.ConnectionStringToDataMart == null
-                                       ? server.DeployDatabase(command.AsDatabaseFilePath, command.DatabaseName)
-                                       : server.DeployDatabase(command.AsDatabaseFilePath, command.DatabaseName, command.ConnectionStringToDataMart);
-                    if (!deployed)
+                    // A null connection string keeps the definition's.
+                    if (!server.DeployDatabase(command.AsDatabaseFilePath, command.DatabaseName, command.ConnectionStringToDataMart))
                     {
                         return false;
                     }
