@@ -83,7 +83,7 @@ namespace AmoExtensions
 
         #endregion
 
-        #region Protected Read Only Properties
+        #region Private Read Only Properties
 
         /// <summary>
         /// Throws when the database or cube is missing. A missing measure group leaves the cache
@@ -144,9 +144,9 @@ namespace AmoExtensions
 
         #endregion
 
-        #region Describe the implementation supplied by this instance
+        #region Public Methods
 
-        #region IAmoPartition Members
+        #region IPartition Members
 
         /// <summary>
         /// A null from FindPartition or an exception counts as absent. A missing measure group also
@@ -194,12 +194,10 @@ namespace AmoExtensions
                 }
                 else
                 {
-                    {
-                        var msg = string.Format(
-                            "Template partition '{0}' does not contain a where clause in the format WHERE 1=0",
-                            templatePartition.Name);
-                        throw new ApplicationException(msg);
-                    }
+                    var msg = string.Format(
+                        "Template partition '{0}' does not contain a where clause in the format WHERE 1=0",
+                        templatePartition.Name);
+                    throw new ApplicationException(msg);
                 }
             }
             return this._isValidPartitionDefinition;
