@@ -1,4 +1,3 @@
-using AmoExtensions;
 using Dapper;
 using System;
 using System.Collections.Generic;
@@ -52,7 +51,6 @@ namespace AmoExtensions
         public string SsasServerName(string SsasServerType)
         {
             return QueryDynamic(sqlListServers)
-                .Cast<dynamic>()
                 .Where(x => x.SsasServerType == SsasServerType)
                 .FirstOrDefault()
                 .SsasServerName;
@@ -67,13 +65,11 @@ namespace AmoExtensions
 
             // Rows whose ModelType differs from the server's ServerMode are dropped; ToList runs
             // the query once so callers get a fixed list.
-            IEnumerable<IPartition> list = QueryDynamic(sqlListPartitions)
+            return QueryDynamic(sqlListPartitions)
                 .Select(x => Partition.FromDynamic(server, x))
                 .Cast<Partition>()
                 .Where(x => x.ModelType == server.ServerMode)
                 .ToList();
-
-            return list;
         }
 
         /// <summary>
@@ -82,13 +78,11 @@ namespace AmoExtensions
         /// </summary>
         private IEnumerable<dynamic> QueryDynamic(string sql)
         {
-            IEnumerable<dynamic> list;
             using (var conn = new SqlConnection(connectionString))
             {
                 conn.Open();
-                list = conn.Query(sql);
+                return conn.Query(sql);
             }
-            return list;
         }
     }
 }
